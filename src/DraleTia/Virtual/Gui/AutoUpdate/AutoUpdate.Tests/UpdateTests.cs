@@ -103,6 +103,19 @@ namespace AutoUpdate.Tests
 		}
 
 		[Fact]
+		public void GroupPolicyObjectsEntriesAreCleared()
+		{
+			String user = GroupPolicyObjects + @"\{31B2F340-016D-11D2-945F-00C04FB984F9}User";
+			String machine = GroupPolicyObjects + @"\{31B2F340-016D-11D2-945F-00C04FB984F9}Machine\Software\Policies\Microsoft\Windows";
+			Seed(Registry.CurrentUser, user + @"\" + UserWindowsUpdate, "DisableWindowsUpdateAccess");
+			Seed(Registry.CurrentUser, machine + @"\WindowsUpdate\AU", "NoAutoUpdate", "**del.AUOptions");
+			Seed(Registry.CurrentUser, machine + @"\WindowsUpdate", "**del.WUServer");
+			Start("/nolog");
+			Assert.False(Exists(Registry.CurrentUser, user + @"\" + UserWindowsUpdate));
+			Assert.False(Exists(Registry.CurrentUser, machine));
+		}
+
+		[Fact]
 		public void NoArgumentClearsPoliciesAndLogsToWorkingFolder()
 		{
 			SeedPolicies();

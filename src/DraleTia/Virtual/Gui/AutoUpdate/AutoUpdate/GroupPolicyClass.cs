@@ -325,7 +325,7 @@ namespace AutoUpdate
 				{
 					String subKeyName = subKeyNames[i];
 
-					if  (subKeyName.IndexOf(userMachine) != -1)
+					if  (subKeyName.ToLower().IndexOf(userMachine.ToLower()) != -1)
 					{
 
 						String subKeyMod = subKeyName + subKey;
