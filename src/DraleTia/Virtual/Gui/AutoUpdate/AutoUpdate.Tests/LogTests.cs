@@ -9,8 +9,7 @@ namespace AutoUpdate.Tests
 		[Fact]
 		public void DumpLogWritesBackWhatLogMesWrote()
 		{
-			String folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			Directory.CreateDirectory(folder);
+			String folder = UpdateTests.NewFolder();
 			Log log = new Log(folder);
 			log.LogMes("Auto Update Enabled");
 			log.closeFile();

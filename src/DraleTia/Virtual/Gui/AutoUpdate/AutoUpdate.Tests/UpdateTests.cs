@@ -74,7 +74,7 @@ namespace AutoUpdate.Tests
 			}
 		}
 
-		static String NewFolder()
+		internal static String NewFolder()
 		{
 			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 		}
